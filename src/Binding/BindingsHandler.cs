@@ -1,0 +1,10 @@
+namespace WebBinding
+{
+    public enum BindingMappingMode
+    {
+        None,
+        OneWay,
+        OneWayToSource,
+        TwoWay
+    }
+}
