@@ -1,0 +1,18 @@
+using System.Web;
+using System.Web.Mvc;
+using System.Web.Routing;
+
+namespace WebBinding.Example
+{
+    /// <summary>
+    /// Represents the example application, with the default route.
+    /// </summary>
+    public class MvcApplication : HttpApplication
+    {
+        protected void Application_Start()
+        {
+            RouteTable.Routes.MapRoute("Default", "{controller}/{action}/{id}",
+                                       new { controller = "Home", action = "Index", id = UrlParameter.Optional });
+        }
+    }
+}
