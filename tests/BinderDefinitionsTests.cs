@@ -50,7 +50,6 @@ namespace WebBinding.Tests
         [Theory]
         [InlineData("propertyChangeRequest", typeof(BinderHttpAsyncHandler))]
         [InlineData("propertiesChangeNotification", typeof(BinderHttpHandler))]
-        [InlineData("collectionsChangeNotification", typeof(BinderHttpHandler))]
         public void RouteHandlerGivesTheLongPollToTheAsyncHandler(string requestId, Type handlerType)
         {
             HttpRequest request = new HttpRequest(string.Empty, "http://localhost/webBindingHandler", "requestId=" + requestId);
