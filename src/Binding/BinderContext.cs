@@ -21,6 +21,7 @@ namespace WebBinding
         private Dispatcher _binderDispatcher;
         private Thread _binderDispatcherThread;
         private Timer _gcTimer;
+        private uint _garbageCollectionInterval;
 
         #endregion // Fields and private properties
 
@@ -62,7 +63,15 @@ namespace WebBinding
         /// <summary>
         /// Memory garbage collection timer interval
         /// </summary>
-        public uint GarbageCollectionInterval { get; set; }
+        public uint GarbageCollectionInterval
+        {
+            get { return _garbageCollectionInterval; }
+            set
+            {
+                _garbageCollectionInterval = value;
+                if (_gcTimer != null) _gcTimer.Interval = value;
+            }
+        }
 
         /// <summary>
         /// Maximum time interval to wait until change request will be send to client
