@@ -83,7 +83,7 @@ namespace WebBinding
             if (!propertiesRecursionLevel.ContainsKey(pi))
             {
                 var boundAtt = pi.GetCustomAttributes(typeof (WebBoundAttribute), true).FirstOrDefault() as WebBoundAttribute;
-                propertiesRecursionLevel[pi] = (uint)(boundAtt == null ? 0 : boundAtt.RecursionLevel);
+                propertiesRecursionLevel[pi] = boundAtt == null ? 0 : boundAtt.RecursionLevel;
             }
             if (propertiesRecursionLevel[pi] > 0)
             {
