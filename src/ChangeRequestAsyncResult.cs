@@ -183,7 +183,7 @@ namespace WebBinding
         }
 
         /// <summary>
-        /// Handles the PropertyValueChanged event of the BindingChangeNotification control.
+        /// Handles the PropertyValueChanged event of the <see cref="BindingsHandler"/>s.
         /// </summary>
         /// <param name="source">The source of the event.</param>
         /// <param name="e">The <see cref="WebBinding.PropertyValueChangedEventArgs"/> instance containing the event data.</param>
